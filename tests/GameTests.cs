@@ -56,6 +56,7 @@ public class GameTests
     public void CollectionZonePullsItsOwnTypeNearestFirstOntoTheStack()
     {
         Scenes.Frames(3);
+        InStock(ResourceType.Stone)[0].transform.position = new Vector3(-8.5f, 0, 8.5f); // nearer, of another type
         var nearest = InStock(ResourceType.Wood).OrderBy(b => Vector3.Distance(b.transform.position, new Vector3(-8.5f, 0, 8))).First();
         At(-8.5f, 8, 0.02f);
         Assert.Equal(Block.BlockState.MovingToPlayer, nearest.currentState);
@@ -72,6 +73,10 @@ public class GameTests
         }
         Assert.Equal(6, InStock(ResourceType.Wood).Length);
         Assert.Equal(6, InStock(ResourceType.Stone).Length);
+
+        // Room on the stack restarts the attraction at once.
+        inventory.RemoveBlock(carried[4]);
+        Assert.Contains(Block.AllBlocks, b => b.currentState == Block.BlockState.MovingToPlayer);
     }
 
     [Fact]
