@@ -117,10 +117,10 @@ public static class Scenes
     public static bool Command(string[] a)
     {
         var n = a.Skip(1).Select(s => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) && float.IsFinite(v) ? v : float.NaN).ToArray();
-        bool numbers = n.All(float.IsFinite), inMenu = menu != null && SceneManager.activeScene == "Menu";
+        bool numbers = n.All(float.IsFinite), inMenu = SceneManager.activeScene == "Menu";
         switch ((a.FirstOrDefault() ?? "") + " " + a.Length)
         {
-            case "walk 3" when numbers && player != null && SceneManager.activeScene == "Game": Walk(n[0], n[1]); return true;
+            case "walk 3" when numbers && SceneManager.activeScene == "Game": Walk(n[0], n[1]); return true;
             case "wait 2" when numbers && n[0] >= 0: Frames(n[0]); return true;
             case "key 2" when Enum.TryParse(a[1], true, out KeyCode key) && Enum.IsDefined(key):
                 Input.PressKey(key);
