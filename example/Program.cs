@@ -74,8 +74,8 @@ public static class Scenes
 
         camera = Place("Camera", 0, -5, null, false, 5);
         camera.AddComponent<CameraFollow>().target = player.transform;
-        // The camera passes here when the player walks to (25, 0).
-        Place("Wall", 20, -16, new Vector3(1, 60, 28), false, 30);
+        // It stands between the player and the camera when the player walks to (25, 0).
+        Place("Wall", 25, -16, new Vector3(11, 60, 28), false, 30);
     }
 
     static GameObject Place(string name, float x, float z, Vector3? box, bool trigger, float y = 0)

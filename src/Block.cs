@@ -215,6 +215,8 @@ public class Block : MonoBehaviour
         rb.AddForce(force, ForceMode.Impulse);
         currentState = BlockState.Scattered;
         if (blockCollider != null) blockCollider.enabled = true;
+        // Each scatter gets its full lifetime: one left from an earlier scatter is cancelled.
+        CancelInvoke(nameof(DestroySelf));
         // A zero or negative lifetime leaves scattered blocks in the scene until they are picked
         // up or returned.
         if (scatterLifeTime > 0)

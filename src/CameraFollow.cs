@@ -170,8 +170,6 @@ public class CameraFollow : MonoBehaviour
             transform.position = Vector3.Lerp(transform.position, collidedPos, returnSpeed * Time.deltaTime);
         }
 
-        // This is stored after smoothing, so the next sweep starts where the camera actually ended
-        // up.
         previousCameraPosition = transform.position;
 
         // ---------- УПРАВЛЕНИЕ ВРАЩЕНИЕМ ----------
@@ -191,21 +189,21 @@ public class CameraFollow : MonoBehaviour
     // Коллизия камеры с препятствиями
     private Vector3 CollideCamera(Vector3 desiredPos)
     {
-        // The sweep runs from last frame's camera position, not from the target. Only this frame's
-        // movement is tested, so an obstacle already between target and camera is not detected.
-        Vector3 direction = desiredPos - previousCameraPosition;
+        // The sweep runs from the target to the desired position, so the camera stops short of
+        // whatever stands between them and comes back once the way is clear.
+        Vector3 direction = desiredPos - target.position;
         float distance = direction.magnitude;
 
         if (distance < 0.001f)
             return desiredPos;
 
         RaycastHit hit;
-        if (Physics.SphereCast(previousCameraPosition, cameraRadius, direction.normalized, out hit, distance, collisionMask))
+        if (Physics.SphereCast(target.position, cameraRadius, direction.normalized, out hit, distance, collisionMask))
         {
-            // Padding stops the camera short of the hit surface. Clamping at 0 prevents it from
-            // moving backwards.
+            // Padding stops the camera short of the hit surface. Clamping at 0 keeps it from
+            // passing behind the target.
             float allowedDistance = Mathf.Max(0f, hit.distance - collisionPadding);
-            Vector3 correctedPos = previousCameraPosition + direction.normalized * allowedDistance;
+            Vector3 correctedPos = target.position + direction.normalized * allowedDistance;
             return correctedPos;
         }
 

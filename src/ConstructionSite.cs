@@ -123,8 +123,9 @@ public class ConstructionSite : MonoBehaviour
             // Обновляем счётчик
             for (int i = 0; i < requirements.Count; i++)
             {
-                // Only the first requirement of this type is credited.
-                if (requirements[i].type == block.resourceType)
+                // Only the first unmet requirement of this type is credited.
+                if (requirements[i].type == block.resourceType &&
+                    requirements[i].currentAmount < requirements[i].requiredAmount)
                 {
                     var req = requirements[i];
                     req.currentAmount++;

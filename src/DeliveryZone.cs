@@ -122,8 +122,8 @@ public class DeliveryZone : MonoBehaviour
                     Debug.Log($"Delivering {toDeliver.resourceType} for {priceDict[toDeliver.resourceType]} coins");
 
                     toDeliver.Deliver(deliveryTarget);
-                    // totalDelivered counts blocks, not coins, and coinText shows that count.
-                    totalDelivered++;
+                    // totalDelivered counts the coins paid here, and coinText shows them.
+                    totalDelivered += priceDict[toDeliver.resourceType];
                     if (coinText != null)
                         coinText.text = totalDelivered.ToString();
 

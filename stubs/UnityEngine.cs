@@ -159,6 +159,8 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             PlayerLoop.invokes.Add(new PlayerLoop.Call { owner = this, method = methodName, at = PlayerLoop.time + time, interval = repeatRate });
+        public void CancelInvoke(string methodName) =>
+            PlayerLoop.invokes.RemoveAll(c => ReferenceEquals(c.owner, this) && c.method == methodName);
     }
 
     public class Coroutine

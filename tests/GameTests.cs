@@ -109,12 +109,12 @@ public class GameTests
         CollectWood();
         At(10, -10, 0.04f);
         Assert.Equal(10, inventory.money);
-        Assert.Equal("1", Scenes.coinText.text);
+        Assert.Equal("10", Scenes.coinText.text);
         Scenes.Frames(0.52f);
         Assert.Equal(20, inventory.money);
         Scenes.Frames(2);
         Assert.Equal(50, inventory.money);
-        Assert.Equal("5", Scenes.coinText.text);
+        Assert.Equal("50", Scenes.coinText.text);
         Assert.Equal(0, inventory.CarriedCount);
         Assert.Equal(6, Block.AllBlocks.Count(b => b.resourceType == ResourceType.Wood));
     }
@@ -210,9 +210,9 @@ public class GameTests
         Near(new Vector3(5, 5, -5), Scenes.camera.transform.position);
         Near(new Vector3(0, -1, 1).normalized, Scenes.camera.transform.forward);
 
+        // The wall comes between the player and the camera: it stops short of it, still at the player.
         Scenes.Walk(25, 0);
-        float x = Scenes.camera.transform.position.x;
-        Assert.InRange(x, 18.5f, 20 - 0.5f - 0.3f);
+        Near(new Vector3(25, 1.63f, -1.63f), Scenes.camera.transform.position);
     }
 
     [Fact]
