@@ -44,7 +44,6 @@ public class CameraFollow : MonoBehaviour
     private bool isPanning;
     private Quaternion fixedRotation;              // Зафиксированное вращение при панорамировании
     private bool hasFixedRotation;
-    private Vector3 previousCameraPosition;
     private float zoomLevel;                       // 0..1 для плавного зума (вычисляется от offset.y)
 
     /// <summary>
@@ -59,7 +58,6 @@ public class CameraFollow : MonoBehaviour
 
         currentOffset = offset;
         targetOffset = offset;
-        previousCameraPosition = transform.position;
     }
 
     void LateUpdate()
@@ -169,8 +167,6 @@ public class CameraFollow : MonoBehaviour
         {
             transform.position = Vector3.Lerp(transform.position, collidedPos, returnSpeed * Time.deltaTime);
         }
-
-        previousCameraPosition = transform.position;
 
         // ---------- УПРАВЛЕНИЕ ВРАЩЕНИЕМ ----------
         if (isPanning && hasFixedRotation)
