@@ -199,8 +199,7 @@ public class CameraFollow : MonoBehaviour
             // Padding stops the camera short of the hit surface. Clamping at 0 keeps it from
             // passing behind the target.
             float allowedDistance = Mathf.Max(0f, hit.distance - collisionPadding);
-            Vector3 correctedPos = target.position + direction.normalized * allowedDistance;
-            return correctedPos;
+            return target.position + direction.normalized * allowedDistance;
         }
 
         return desiredPos;
